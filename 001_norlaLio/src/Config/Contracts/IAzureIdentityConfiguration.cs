@@ -1,0 +1,12 @@
+namespace norlaLio.Config.Contracts
+{
+    /// <summary>
+    /// Tenant, client id and secret identifying the app registration in Azure.
+    /// </summary>
+    public interface IAzureIdentityConfiguration
+    {
+        string TenantId { get; set; }
+        string ClientId { get; set; }
+        string ClientSecret { get; set; }
+    }
+}

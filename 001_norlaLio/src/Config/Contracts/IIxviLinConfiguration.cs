@@ -1,0 +1,11 @@
+namespace norlaLio.Config.Contracts
+{
+    /// <summary>
+    /// Location of the ixvilin installation and the Mandant whose data is used.
+    /// </summary>
+    public interface IIxviLinConfiguration
+    {
+        string Path { get; set; }
+        string Mandant { get; set; }
+    }
+}
