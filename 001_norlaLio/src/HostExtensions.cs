@@ -5,20 +5,12 @@ using Serilog;
 
 using norlaLio.Config;
 using norlaLio.Config.Contracts;
-using norlaLio.Services.AppointmentSyncService.Contracts;
-using norlaLio.Clients.Graph.Contracts;
-using norlaLio.Utils;
-using norlaLio.Exceptions;
-using norlaLio.Clients.Contracts;
-using norlaLio.Services.CalDav.Contracts;
 using norlaLio.Models.Context;
 using norlaLio.Models.Context.Contracts;
 using ralleMex.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Identity.Client;
-using norlaLio.Services.AppTask.Contracts;
 using norlaLio.Services.ServiceUpdater.Contracts;
-using norlaLio.Services.ServiceRegistration.Contracts;
 
 namespace norlaLio
 {

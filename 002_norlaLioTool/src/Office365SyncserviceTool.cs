@@ -22,6 +22,7 @@ using Newtonsoft.Json.Linq;
 using Serilog;
 using System.Diagnostics;
 using System.IO;
+using static Microsoft.Graph.Models.DateTimeTimeZoneExtensions;
 
 namespace norlaLioTool
 {
@@ -33,7 +34,7 @@ namespace norlaLioTool
 		private class RemoteEventData : DtoExtendetGraphEvent
 		{
 			public int PayloadHash { get; set; }
-			public RemoteEventData(Microsoft.Graph.Beta.Models.Event ev) : base(ev)
+			public RemoteEventData(Microsoft.Graph.Models.Event ev) : base(ev)
 			{
 			}
 		}
@@ -68,7 +69,7 @@ namespace norlaLioTool
 			{
 				using var graphClient = await _serviceprovider.GetRequiredService<IMicrosoftGraphConnector>().ConnectAsync().ConfigureAwait(true);
 				var ctx = _serviceprovider.GetRequiredService<ITerminContext>();
-				Microsoft.Graph.Beta.Models.Event? remoteEvent;
+				Microsoft.Graph.Models.Event? remoteEvent;
 				List<norlaLio.Models.Entities.Office365SyncTermine> localEvents;
 				if (radioButtonIcalUid.Checked)
 				{
@@ -113,7 +114,7 @@ namespace norlaLioTool
 			Cursor = Cursors.Arrow;
 		}
 
-		private async Task<Microsoft.Graph.Beta.Models.Event> ReadEventExpandedAsync(Microsoft.Graph.Beta.GraphServiceClient graphClient, string email, string remoteEventId)
+		private async Task<Microsoft.Graph.Models.Event> ReadEventExpandedAsync(Microsoft.Graph.GraphServiceClient graphClient, string email, string remoteEventId)
 		{
 			// Copy the shared parameter list so that adding singleValueExtendedProperties does not
 			// change QueryParameterConstant for other callers.

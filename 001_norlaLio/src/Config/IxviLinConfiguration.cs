@@ -10,5 +10,6 @@ namespace norlaLio.Config
     {
         public string Path { get; set; }
         public string Mandant { get; set; }
+        public bool SqliteStandIn { get; set; }
     }
 }

@@ -7,5 +7,10 @@ namespace norlaLio.Config.Contracts
     {
         string Path { get; set; }
         string Mandant { get; set; }
+
+        /// <summary>
+        /// SQLite stands in for SQL Server: the file         string Mandant { get; set; }lt;Path        string Mandant { get; set; }gt;/        string Mandant { get; set; }lt;database        string Mandant { get; set; }gt;.db.
+        /// </summary>
+        bool SqliteStandIn { get; set; }
     }
 }

@@ -1,4 +1,3 @@
-using norlaLio.Models.Context.Convention;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 using Microsoft.EntityFrameworkCore.Storage;

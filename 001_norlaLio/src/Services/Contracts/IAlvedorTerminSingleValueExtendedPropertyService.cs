@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
-using Microsoft.Graph.Beta;
-using Microsoft.Graph.Beta.Models;
-using Microsoft.Graph.Beta.Users.Item.Calendar.Calendar.CalendarView;
+using Microsoft.Graph;
+using Microsoft.Graph.Models;
 
 namespace norlaLio.Services.Contracts;
 

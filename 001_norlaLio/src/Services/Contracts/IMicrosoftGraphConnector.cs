@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Microsoft.Graph.Beta;
+using Microsoft.Graph;
 
 namespace norlaLio.Services.Contracts;
 

@@ -1,6 +1,6 @@
 using norlaLio.Services.Dto;
-using Microsoft.Graph.Beta;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph;
+using Microsoft.Graph.Models;
 
 namespace norlaLio.Services.Contracts;
 

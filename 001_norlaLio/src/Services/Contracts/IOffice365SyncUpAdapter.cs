@@ -1,9 +1,9 @@
 using norlaLio.Services.Dto;
 using norlaLio.Services.Helper;
-using Microsoft.Graph.Beta;
+using Microsoft.Graph;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Event = Microsoft.Graph.Beta.Models.Event;
+using Event = Microsoft.Graph.Models.Event;
 
 namespace norlaLio.Services.Contracts;
 

@@ -1,5 +1,5 @@
 using norlaLio.Services.Enum;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using System.Text;

@@ -13,7 +13,7 @@ public class IgnorePropertiesResolver : DefaultContractResolver
     private readonly List<string> _propsToIgnore;
     private HashSet<string> _ignoreProps;
 
-    public IgnorePropertiesResolver(IEnumerable<string> propNamesToIgnore)
+    public IgnorePropertiesResolver(params IEnumerable<string> propNamesToIgnore)
     {
         _propsToIgnore = propNamesToIgnore.ToList();
         _ignoreProps = new HashSet<string>(_propsToIgnore);

@@ -10,5 +10,6 @@ public enum LocalAppointmentChangeType
 	Created,
 	Updated,
 	Deleted,
-	Exisiting
+	Exisiting,
+	NormalerTermin
 }

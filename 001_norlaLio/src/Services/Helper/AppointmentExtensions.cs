@@ -5,7 +5,7 @@ using norlaLio.Services.Enum;
 using Microsoft.Extensions.Logging;
 using System.Globalization;
 using System.Text;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 using ChangeType = norlaLio.Services.Enum.ChangeType;
 
 namespace norlaLio.Services.Helper

@@ -1,7 +1,7 @@
 using norlaLio.Services.Contracts;
 using norlaLio.Services.Dto;
 using Microsoft.Extensions.Logging;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace norlaLio.Services.Helper
 {

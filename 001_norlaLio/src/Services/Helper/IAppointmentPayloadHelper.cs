@@ -1,5 +1,5 @@
 using norlaLio.Services.Dto;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace norlaLio.Services.Helper
 {

@@ -4,8 +4,8 @@ using norlaLio.Models.Entities;
 using norlaLio.Services.Contracts;
 using norlaLio.Services.Dto;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Graph.Beta;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph;
+using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions;
 using System.Management;
 
@@ -325,7 +325,7 @@ namespace norlaLio.Services.Office365
 			var migrationState = await this._grdCtx.GrdFelde.Where(x => x.GrdNummer == Office365EventmigrationstateGrdKey && x.Benutzer == user.BenutzerKuerzel && (string.IsNullOrEmpty(this._mandant) ? string.IsNullOrEmpty(x.Mandant) : x.Mandant == this._mandant)).Select(x => x.GrdInhalt).AsNoTracking().TagWith(nameof(this.LoadMigrationStateFromGrdASync)).FirstOrDefaultAsync();
 			// A missing row or text that does not parse as a MigrationState both count as
 			// NotStarted, so a damaged value makes the user eligible for a fresh migration.
-			return migrationState is null ? MigrationState.NotStarted : (Enum.TryParse<MigrationState>(migrationState, out var parsedEnum) ? parsedEnum : MigrationState.NotStarted);
+			return migrationState is null ? MigrationState.NotStarted : (System.Enum.TryParse<MigrationState>(migrationState, out var parsedEnum) ? parsedEnum : MigrationState.NotStarted);
 		}
 
 		/// <summary>

@@ -1,15 +1,14 @@
-using norlaLio.Data;
 using norlaLio.Services.Contracts;
 using norlaLio.Services.Dto;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Graph.Beta;
-using Microsoft.Graph.Beta.Models;
-using Microsoft.Graph.Beta.Models.ODataErrors;
-using Microsoft.Graph.Beta.Users.Item.Calendars.Item.Events;
+using Microsoft.Graph;
+using Microsoft.Graph.Models;
+using Microsoft.Graph.Models.ODataErrors;
+using Microsoft.Graph.Users.Item.Calendars.Item.Events;
 using Microsoft.Kiota.Abstractions;
-using Event = Microsoft.Graph.Beta.Models.Event;
+using Event = Microsoft.Graph.Models.Event;
 
 namespace norlaLio.Services.Office365;
 

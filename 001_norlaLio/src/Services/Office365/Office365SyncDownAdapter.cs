@@ -1,18 +1,17 @@
 using norlaLio.Config.Contracts;
-using norlaLio.Data;
 using norlaLio.Services.Contracts;
 using norlaLio.Services.Dto;
 using norlaLio.Services.Enum;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Graph.Beta;
-using Microsoft.Graph.Beta.Models;
-using Microsoft.Graph.Beta.Users.Item.CalendarView.Delta;
-using Microsoft.Graph.Beta.Users.Item.Events;
+using Microsoft.Graph;
+using Microsoft.Graph.Models;
+using Microsoft.Graph.Users.Item.CalendarView.Delta;
+using Microsoft.Graph.Users.Item.Events;
 using Microsoft.Kiota.Abstractions;
-using AppContext = Microsoft.Graph.Beta.Models.AppContext;
-using Event = Microsoft.Graph.Beta.Models.Event;
+using Event = Microsoft.Graph.Models.Event;
+using ChangeType = norlaLio.Services.Enum.ChangeType;
 
 
 namespace norlaLio.Services.Office365;

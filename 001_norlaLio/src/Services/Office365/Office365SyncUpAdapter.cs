@@ -2,18 +2,17 @@ using norlaLio.Services.Contracts;
 using norlaLio.Services.Dto;
 using norlaLio.Services.Enum;
 using norlaLio.Services.Helper;
-using norlaLio.Services.ServiceMessages;
 using Microsoft.Extensions.Logging;
-using Microsoft.Graph.Beta;
-using Microsoft.Graph.Beta.Models;
-using Microsoft.Graph.Beta.Models.ODataErrors;
+using Microsoft.Graph;
+using Microsoft.Graph.Models;
+using Microsoft.Graph.Models.ODataErrors;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Kiota.Abstractions;
 using Microsoft.VisualStudio.Services.Common;
-using Event = Microsoft.Graph.Beta.Models.Event;
+using Event = Microsoft.Graph.Models.Event;
 
 namespace norlaLio.Services.Office365;
 
@@ -419,7 +418,7 @@ public class Office365SyncUpAdapter(ILogger<Office365SyncUpAdapter> logger,
 
         List<DtoExtendetGraphEvent> deleteResults = new();
 
-        foreach (var appointment in deletedAppointments)
+        foreach (DtoLocalSyncedAppointment appointment in deletedAppointments)
         {
             if (await TryDeleteAppointmentAsync(user, appointment, graphClient))
             {
@@ -441,7 +440,7 @@ public class Office365SyncUpAdapter(ILogger<Office365SyncUpAdapter> logger,
         var ignoredItems = new List<DtoLocalSyncedAppointment>();
         List<DtoExtendetGraphEvent> updateResults = new();
 
-        foreach (var appointment in updatedAppointments)
+        foreach (DtoLocalSyncedAppointment appointment in updatedAppointments)
         {
             try
             {

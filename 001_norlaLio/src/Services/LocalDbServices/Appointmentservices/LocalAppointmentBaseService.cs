@@ -178,7 +178,7 @@ public class LocalAppointmentBaseService
           .ForMember(a => a.CreateUser, opt => opt.MapFrom(t => t.Createuser))
           .ForMember(a => a.Adresskuerzel, opt => opt.MapFrom(t => t.Adresse))
           .ForMember(a => a.Adresse, opt => opt.Ignore())
-          .ForMember(a => a.AnsprechpartnerId, opt => opt.MapFrom(t => t.FkAnsprechpartnerId))
+          .ForMember(a => a.AnsprechpartnerId, opt => opt.MapFrom(t => (int?)t.FkAnsprechpartnerId))
           .ForMember(a => a.IsIntern, opt => opt.MapFrom(b => b.InternExtern))
           .ForMember(a => a.IsPrivate, opt => opt.MapFrom(b => b.Private))
           .ForMember(a => a.IsReminderSet, opt => opt.MapFrom(b => b.Wv))

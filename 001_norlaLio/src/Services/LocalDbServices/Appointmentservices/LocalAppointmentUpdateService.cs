@@ -5,7 +5,6 @@ using norlaLio.Mapper.Contracts;
 using norlaLio.Models;
 using norlaLio.Models.Context.Contracts;
 using norlaLio.Models.Entities;
-using norlaLio.Models.Exceptions;
 using norlaLio.Services.Contracts;
 using norlaLio.Services.Dto;
 using norlaLio.Services.Enum;
@@ -14,13 +13,14 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using ChangeType = norlaLio.Services.Enum.ChangeType;
 
 namespace norlaLio.Services.LocalDbServices.Appointmentservices
 {
@@ -55,7 +55,7 @@ namespace norlaLio.Services.LocalDbServices.Appointmentservices
         /// <param name="user">The user.</param>
         /// <param name="events">The events.</param>
         /// <returns>The appointments to restore remote and the assignment of created remote events to local appointment ids.</returns>
-        public async Task<(List<DtoLocalSyncedAppointmentToRestoreRemote>, Dictionary<string, int> createdAppointmentsWithkwpTerminIdZuordnung)> UpdateEventsAsync(
+        public async Task<(List<DtoLocalSyncedAppointmentToRestoreRemote> idsToStampForRestore, Dictionary<string, int> alvedorTerminIdZuordnung)> UpdateEventsAsync(
             DtoTerminSyncUser user,
             IList<DtoExtendetGraphEvent> events)
         {

@@ -4,7 +4,6 @@ using norlaLio.Models.Context.Contracts;
 using norlaLio.Models.Entities;
 using norlaLio.Services.Contracts;
 using norlaLio.Services.Dto;
-using norlaLio.Services.GraphServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.VisualStudio.Services.Common;
