@@ -10,5 +10,6 @@ namespace norlaLio.Config
         public string TenantId { get; set; }
         public string ClientId { get; set; }
         public string ClientSecret { get; set; }
+        public string GraphBaseUrl { get; set; }
     }
 }

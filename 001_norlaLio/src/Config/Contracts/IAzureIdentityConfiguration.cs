@@ -8,5 +8,10 @@ namespace norlaLio.Config.Contracts
         string TenantId { get; set; }
         string ClientId { get; set; }
         string ClientSecret { get; set; }
+
+        /// <summary>
+        /// Graph address when set, else the SDK's default https://graph.microsoft.com/v1.0.
+        /// </summary>
+        string GraphBaseUrl { get; set; }
     }
 }

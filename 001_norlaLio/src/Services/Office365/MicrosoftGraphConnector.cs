@@ -24,8 +24,9 @@ namespace norlaLio.Services.Office365
         }
 
         /// <summary>
-        /// Every call creates a new client; the caller disposes it. With Trace enabled, requests and
-        /// responses are logged.
+        /// Every call creates a new client; the caller disposes it. AzureIdentity:GraphBaseUrl, when
+        /// set, replaces the SDK's default address. With Trace enabled, requests and responses are
+        /// logged.
         /// </summary>
         public Task<GraphServiceClient> ConnectAsync()
         {
@@ -39,7 +40,8 @@ namespace norlaLio.Services.Office365
                 handlers.Add(new HttpResponseHandler(_logger));
             }
             var httpClient = GraphClientFactory.Create(handlers);
-            return Task.FromResult(new GraphServiceClient(httpClient, credential, Scopes));
+            var baseUrl = string.IsNullOrEmpty(_azureIdentityConfiguration.GraphBaseUrl) ? null : _azureIdentityConfiguration.GraphBaseUrl;
+            return Task.FromResult(new GraphServiceClient(httpClient, credential, Scopes, baseUrl));
         }
     }
 }

@@ -134,7 +134,7 @@ namespace norlaLio.Services.LocalDbServices.Appointmentservices
             // SyncDate; it returns remote ids whose appointment is no longer assigned to the
             // user's staff entry and was never taken over by the new sync.
             return await _ctx.SyncTermines
-                .Where(x => x.SyncDate >= since)
+                .Where(x => x.SyncDate >= since.LocalDateTime)
                 .Where(x => x.Benutzer != null)
                 .Where(x => x.Benutzer == user.BenutzerKuerzel || x.Benutzer == user.Personalnummer)
                 .Where(x => !string.IsNullOrEmpty(x.SyncItemId))
@@ -178,7 +178,7 @@ namespace norlaLio.Services.LocalDbServices.Appointmentservices
             {
                 // Filters by the appointment start (TerminVon), not by SyncDate as the public
                 // overload's name might suggest.
-                q = q.Where(x => x.mp.Termin.TerminVon >= since);
+                q = q.Where(x => x.mp.Termin.TerminVon >= since.Value.LocalDateTime);
             }
 
             return q.Select(x => x.st);
