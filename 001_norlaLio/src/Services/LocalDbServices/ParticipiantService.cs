@@ -49,11 +49,9 @@ public class ParticipiantService : IParticipiantService
 
         foreach (var pt in repairables)
         {
-            // Only the first participant row with this PersonalNr gets the login short name; when
-            // the same person sits on several appointments, the other rows keep AnmeldeKuerzel
-            // null and are skipped below.
-            var user2Termin = user2Termins.FirstOrDefault(x => x.PersNr == pt.PersonalNr);
-            if (user2Termin is not null)
+            // Every participant row with this PersonalNr gets the login short name, also when the
+            // same person sits on several appointments.
+            foreach (var user2Termin in user2Termins.Where(x => x.PersNr == pt.PersonalNr))
             {
                 user2Termin.AnmeldeKuerzel = pt.BenutzerId;
             }
