@@ -112,13 +112,14 @@ namespace norlaLio
                 .AddSingleton<IWindowsServiceHelper, WindowsServiceHelper>()
                 .AddHttpClient<IHttpConnect, HttpConnect>();
 
-            // SyncJob at start and then every minute, the heartbeat every 5 minutes, the updater at
-            // start and then daily.
+            // SyncJob at start and then every minute, the heartbeat every 5 minutes (first after 5
+            // minutes, so it does not race the sync's first ServiceLog row), the updater at start and
+            // then daily.
             services.AddQuartz(quartz =>
             {
                 quartz.ScheduleJob<SyncJob>(trigger => trigger.StartNow()
                     .WithSimpleSchedule(schedule => schedule.WithIntervalInMinutes(1).RepeatForever()));
-                quartz.ScheduleJob<HeartbeatJob>(trigger => trigger.StartNow()
+                quartz.ScheduleJob<HeartbeatJob>(trigger => trigger.StartAt(DateBuilder.FutureDate(HeartbeatJob.IntervalInMinutes, IntervalUnit.Minute))
                     .WithSimpleSchedule(schedule => schedule.WithIntervalInMinutes(HeartbeatJob.IntervalInMinutes).RepeatForever()));
                 if (!configuration.GetValue<bool>("Updater:DisableUpdate"))
                 {

@@ -136,6 +136,7 @@ public class DatabaseJobTests
         using var migration = new MigrationService((ServiceProvider)db.Services);
 
         Assert.False(await migration.IsMigrationNeccessary());
+        Assert.StartsWith("CREATE TABLE [dbo].[office365SyncTermine]", await migration.GetMigrationSqlAsync());
         await migration.DropTableAsync();
         Assert.True(await migration.IsMigrationNeccessary());
         await migration.ExecuteMigrationAsync("""

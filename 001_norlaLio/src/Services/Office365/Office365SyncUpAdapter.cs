@@ -514,7 +514,8 @@ public class Office365SyncUpAdapter(ILogger<Office365SyncUpAdapter> logger,
         // Up to 5 reads of the remote event, with 3 seconds between failures, so about 12 seconds
         // of waiting at most. After the fifth failure the exception below is thrown.
         // SyncUpdatedEventsAsync catches it, logs it and moves on to the next appointment, which
-        // is then neither updated nor listed as ignored.
+        // is then neither updated nor listed as ignored. A remote event that is gone (404) is
+        // legal to update: the update path creates it anew.
         for (var i = 0; i < 5; i++)
         {
             try
@@ -586,6 +587,10 @@ public class Office365SyncUpAdapter(ILogger<Office365SyncUpAdapter> logger,
                     }
                 }
 
+                return true;
+            }
+            catch (ODataError e) when (e.ResponseStatusCode == 404)
+            {
                 return true;
             }
             catch (Exception e)

@@ -183,7 +183,7 @@ public class LocalAppointmentBaseService
           .ForMember(a => a.IsPrivate, opt => opt.MapFrom(b => b.Private))
           .ForMember(a => a.IsReminderSet, opt => opt.MapFrom(b => b.Wv))
           .ForMember(a => a.ReminderDateTime, opt => opt.MapFrom(b => b.Wvdatum))
-          .ForMember(a => a.SerieAlvedorId, opt => opt.MapFrom(b => b.AusSerieEntfernt != false ? b.Idserie : null))
+          .ForMember(a => a.SerieAlvedorId, opt => opt.MapFrom(b => b.AusSerieEntfernt != true ? b.Idserie : null))
           .ForMember(a => a.WartungsAuftragsnummer, opt => opt.MapFrom(b => b.WartTerminNr))
           .ForMember(a => a.Vorgangsnummer, opt => opt.MapFrom(b => b.TypNr))
           .ForMember(a => a.TerminTyp, opt => opt.MapFrom(b => b.Typ))

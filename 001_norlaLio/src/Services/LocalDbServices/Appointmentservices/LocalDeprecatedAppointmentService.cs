@@ -139,7 +139,7 @@ namespace norlaLio.Services.LocalDbServices.Appointmentservices
                 .Where(x => x.Benutzer == user.BenutzerKuerzel || x.Benutzer == user.Personalnummer)
                 .Where(x => !string.IsNullOrEmpty(x.SyncItemId))
                 .Where(x => x.AlvedorTerminId != null)
-                .Where(x => _ctx.Office365SyncTermine.Where(y=>y.Benutzer == user.BenutzerKuerzel).Where(y=>y.AlvedorTerminId == x.AlvedorTerminId).Count() == 0 )
+                .Where(x => _ctx.Office365SyncTermine.Where(y=>y.Benutzer == user.MontStrgPersPersNrEntry).Where(y=>y.AlvedorTerminId == x.AlvedorTerminId).Count() == 0 )
                 .Where(x => _ctx.MontStrgPers
                     .Where(mp => mp.PersNr == user.MontStrgPersPersNrEntry)
                     .Where (mp => mp.FkTerminId != null)
@@ -172,7 +172,7 @@ namespace norlaLio.Services.LocalDbServices.Appointmentservices
                 )
                 .Where(x => x.mp.PersNr != null)
                 .Where(x => x.mp.PersNr == user.MontStrgPersPersNrEntry)
-                .Where(x => _ctx.Office365SyncTermine.Where(y => y.Benutzer == user.BenutzerKuerzel).Count(y => y.AlvedorTerminId == x.st.AlvedorTerminId) == 0);
+                .Where(x => _ctx.Office365SyncTermine.Where(y => y.Benutzer == user.MontStrgPersPersNrEntry).Count(y => y.AlvedorTerminId == x.st.AlvedorTerminId) == 0);
 
             if (since != null)
             {
