@@ -39,9 +39,16 @@ public class Office365SyncTests : IDisposable
     }
 
     /// <summary>
-    /// The remote half of SyncService's round for one user (SyncRemoteChangesAsync). The user keeps its delta link
-    /// from round to round, as with Graph's own links; Sync() resets the stand-in's links (DeltalinkService) and
-    /// starts a fresh window, which tells no deletions.
+    /// A run of the sync job: SyncService's round for all users, each keeping its delta link from run to run.
+    /// </summary>
+    private async Task SyncAsync()
+    {
+        using var scope = _db.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<ISyncService>().Sync();
+    }
+
+    /// <summary>
+    /// The remote half of SyncService's round for one user (SyncRemoteChangesAsync), without the other user's round.
     /// </summary>
     private async Task DownAsync(DtoTerminSyncUser user)
     {
@@ -83,10 +90,7 @@ public class Office365SyncTests : IDisposable
     {
         var remote = await _graph.CreateAsync(Anna, "Kundentermin", Tomorrow.AddHours(15), Tomorrow.AddHours(16));
 
-        using (var scope = _db.Services.CreateScope())
-        {
-            await scope.ServiceProvider.GetRequiredService<ISyncService>().Sync();
-        }
+        await SyncAsync();
 
         var anna = await _graph.EventsAsync(Anna);
         var bernd = await _graph.EventsAsync(Bernd);
@@ -168,10 +172,8 @@ public class Office365SyncTests : IDisposable
     [Fact]
     public async Task RemoteChangesComeDownAndReservedOnesAreRestored()
     {
-        var ab = await _db.SyncUserAsync("AB");
-        await UpAsync(ab);
-        // The first round brings AB's own new events: nothing to do, the delta link is kept.
-        await DownAsync(ab);
+        // The first run brings the users' own new events down: nothing to do, the delta links are kept.
+        await SyncAsync();
         var remote = await RemoteAsync(Anna);
         var created = await _graph.CreateAsync(Anna, "Kundentermin", Tomorrow.AddHours(15), Tomorrow.AddHours(16));
         // A change comes as such only more than 5 seconds after the event's creation (Office365SyncDownAdapter), so
@@ -189,7 +191,7 @@ public class Office365SyncTests : IDisposable
         await _graph.DeleteAsync(Anna, (string)remote["1"]["id"]!);
         await _graph.PatchAsync(Anna, (string)remote["5"]["id"]!, new JsonObject { ["subject"] = "Urlaub verlängert" });
 
-        await DownAsync(ab);
+        await SyncAsync();
 
         string? Termin(int id) => _db.Scalar<string>("""
             SELECT Kurzbezeichnung || '|' || TerminVon || '|' || ifnull(Beschreibung, '') || '|'
@@ -215,13 +217,11 @@ public class Office365SyncTests : IDisposable
     public async Task DeletedSeriesAppointmentIsRestoredInOffice365()
     {
         _db.Execute("UPDATE MontStrgTermine SET IDSerie = 7, ausSerieEntfernt = 0 WHERE TerminID = 2");
-        var ab = await _db.SyncUserAsync("AB");
-        await UpAsync(ab);
-        await DownAsync(ab);
+        await SyncAsync();
         var deleted = (await RemoteAsync(Anna))["2"];
         await _graph.DeleteAsync(Anna, (string)deleted["id"]!);
 
-        await DownAsync(ab);
+        await SyncAsync();
 
         // Series are changed in the main system only: AB stays on 2, and 2 is in AB's calendar again, saying why.
         Assert.Equal(1, _db.Scalar<int>("SELECT count(*) FROM MontStrgPers WHERE fkTerminID = 2 AND PersNr = '1'"));

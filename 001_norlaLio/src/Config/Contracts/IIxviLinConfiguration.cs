@@ -9,7 +9,7 @@ namespace norlaLio.Config.Contracts
         string Mandant { get; set; }
 
         /// <summary>
-        /// SQLite stands in for SQL Server: the file         string Mandant { get; set; }lt;Path        string Mandant { get; set; }gt;/        string Mandant { get; set; }lt;database        string Mandant { get; set; }gt;.db.
+        /// SQLite stands in for SQL Server: the file &lt;Path&gt;/&lt;database&gt;.db.
         /// </summary>
         bool SqliteStandIn { get; set; }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using norlaLio.Config.Contracts;
 using norlaLio.Services.Contracts;
 using norlaLio.Services.Dto;
 using Microsoft.Extensions.Logging;
@@ -10,17 +11,20 @@ namespace norlaLio.Services.LocalDbServices
     {
         private readonly ILogger<DeltalinkService> _logger;
         private readonly ISyncUserService _syncUserService;
+        private readonly IAzureIdentityConfiguration _azureIdentityConfiguration;
 
         // Gültiger deltalink setzt sich zusammen aus: https://graph.microsoft.com/v1.0/users/XY/calendarview/delta?$select=...
+        // oder aus der konfigurierten Graph-Adresse (AzureIdentity:GraphBaseUrl) und /users/XY/...
         private static readonly string[] ValidDeltalinkPrefixes = new[]
         {
             "https://graph.microsoft.com/v1.0/users/",
         };
 
-        public DeltalinkService(ILogger<DeltalinkService> logger, ISyncUserService syncUserService)
+        public DeltalinkService(ILogger<DeltalinkService> logger, ISyncUserService syncUserService, IAzureIdentityConfiguration azureIdentityConfiguration)
         {
             _logger = logger;
             _syncUserService = syncUserService;
+            _azureIdentityConfiguration = azureIdentityConfiguration;
         }
 
         public async Task<bool> ResetInvalidDeltalinksAsync(DtoTerminSyncUser user)
@@ -37,10 +41,13 @@ namespace norlaLio.Services.LocalDbServices
                 return false;
             }
 
-            // A link counts as valid if, after trimming, it starts with a Graph v1.0 users path,
-            // ignoring case. A valid link is left untouched and the method reports false, meaning
-            // nothing was reset.
-            if (Array.Exists(ValidDeltalinkPrefixes, prefix => user.Office365DeltaLink.Trim().StartsWith(prefix,
+            // A link counts as valid if, after trimming, it starts with a Graph v1.0 users path or
+            // the users path of the configured Graph address, ignoring case. A valid link is left
+            // untouched and the method reports false, meaning nothing was reset.
+            var prefixes = string.IsNullOrEmpty(_azureIdentityConfiguration.GraphBaseUrl)
+                ? ValidDeltalinkPrefixes
+                : ValidDeltalinkPrefixes.Append(_azureIdentityConfiguration.GraphBaseUrl.TrimEnd('/') + "/users/").ToArray();
+            if (Array.Exists(prefixes, prefix => user.Office365DeltaLink.Trim().StartsWith(prefix,
                     StringComparison.CurrentCultureIgnoreCase)))
             {
                 return false;

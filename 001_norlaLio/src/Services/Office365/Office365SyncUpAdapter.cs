@@ -221,13 +221,13 @@ public class Office365SyncUpAdapter(ILogger<Office365SyncUpAdapter> logger,
                     };
 
                     await graphClient.Users[user.eMailAddress].Events[zuordnung.Key].PatchAsync(updateModel);
-                    Logger.LogInformation("AlvedorTerminId '{0}' in Remotetermin '{1}' erfolgreich gesetzt.", zuordnung.Key,
-                        zuordnung.Value);
+                    Logger.LogInformation("AlvedorTerminId '{0}' in Remotetermin '{1}' erfolgreich gesetzt.", zuordnung.Value,
+                        zuordnung.Key);
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogError(ex, "Fehler beim setzen der AlvedorTerminId '{0}' in Remotetermin '{1}'", zuordnung.Key,
-                        zuordnung.Value);
+                    Logger.LogError(ex, "Fehler beim setzen der AlvedorTerminId '{0}' in Remotetermin '{1}'", zuordnung.Value,
+                        zuordnung.Key);
                 }
             }
         }
