@@ -354,8 +354,8 @@ namespace norlaLioTool
 		}
 
 		/// <summary>
-		/// Rebuilds the whole container from appsettings.json and disposes the previous one first.
-		/// Any service resolved earlier belongs to the disposed provider.
+		/// Rebuilds the whole container from appsettings.json and disposes the previous one and the
+		/// previous global logger first. Any service resolved earlier belongs to the disposed provider.
 		/// </summary>
 		private void CreateServiceProvider()
 		{
@@ -367,7 +367,7 @@ namespace norlaLioTool
 				.AddJsonFile("appsettings.json");
 			var loggingConfiguration = configurationBuilder.Build();
 			var mandant = loggingConfiguration["IxviLin:Mandant"];
-			if (!String.IsNullOrEmpty(mandant))
+			if (!String.IsNullOrEmpty(mandant) && !Text.EndsWith(" [" + mandant + "]"))
 			{
 				Text += " [" + mandant + "]";
 			}
@@ -377,6 +377,7 @@ namespace norlaLioTool
 			// the sections below are bound from.
 			loggingConfiguration = norlaLio.SerilogConfigurator.TryConfigureLogging(configurationBuilder, syncArgs).Build();
 
+			Log.CloseAndFlush();
 			Log.Logger = new LoggerConfiguration()
 				.ReadFrom.Configuration(loggingConfiguration)
 				.CreateLogger();
@@ -971,9 +972,8 @@ namespace norlaLioTool
 				{
 					migrationHelper.MigrationProgress -= MigrationHelper_MigrationProgress;
 				}
+				Program.AutoExitCancelled = false;
 			}
-
-			Program.AutoExitCancelled = false;
 		}
 
 		private void MigrationHelper_MigrationProgress(object sender, string e)
@@ -1022,6 +1022,7 @@ namespace norlaLioTool
 			catch (Exception ex)
 			{
 				MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return;
 			}
 			MessageBox.Show("Erledigt, Migration ist wieder erlaubt.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
 		}
@@ -1046,8 +1047,9 @@ namespace norlaLioTool
 					sb.AppendLine("Subject;Start;End;Id");
 					foreach (var ev in list.Where(ev => !ev.AlvedorTerminId.HasValue))
 					{
-						// Semicolon-separated. Start and end are converted to local time.
-						sb.AppendLine($"{ev.Subject};{ev.Start?.ToDateTime().ToLocalTime()};{ev.End?.ToDateTime().ToLocalTime()};{ev.Id}");
+						// Semicolon-separated; the subject is quoted, so a semicolon or line break in
+						// it stays in its field. Start and end are converted to local time.
+						sb.AppendLine($"\"{ev.Subject?.Replace("\"", "\"\"")}\";{ev.Start?.ToDateTime().ToLocalTime()};{ev.End?.ToDateTime().ToLocalTime()};{ev.Id}");
 					}
 
 					using var saveFileDialog = new SaveFileDialog();

@@ -122,6 +122,31 @@ public class AppointmentMappingTests
     }
 
     [Fact]
+    public void RemoteEventWithEmptyHtmlBodyGetsNoDescription()
+    {
+        var start = DateTime.Now.Date.AddDays(5).AddHours(9);
+        var remote = new DtoExtendetGraphEvent(new Event
+        {
+            Subject = "Kundentermin",
+            Start = new DateTimeTimeZone { DateTime = start.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffff"), TimeZone = "UTC" },
+            End = new DateTimeTimeZone { DateTime = start.AddHours(1).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffff"), TimeZone = "UTC" },
+            Body = new ItemBody { ContentType = BodyType.Html, Content = "<html><head></head><body></body></html>" }
+        }) { ChangeType = ChangeType.Updated };
+
+        Assert.Equal("", remote.MapFromRemoteEvent(User).Beschreibung);
+    }
+
+    [Fact]
+    public void SyncedAppointmentsWhoseRemoteIdsEscapeAlikeAreOneInAHashSet()
+    {
+        var raw = new DtoLocalSyncedAppointment { TerminId = 4, RemoteIcalUid = "I4", RemoteId = "AAMk/AG+4" };
+        var escaped = new DtoLocalSyncedAppointment { TerminId = 4, RemoteIcalUid = "I4", RemoteId = "AAMk-AG_4" };
+
+        Assert.Equal(raw, escaped);
+        Assert.Single(new HashSet<DtoLocalSyncedAppointment> { raw, escaped });
+    }
+
+    [Fact]
     public void RemoteMeetingWithOtherAttendeesGetsHintAndNoReminder()
     {
         var start = DateTime.Now.Date.AddDays(5);

@@ -41,14 +41,14 @@ public class ConnectionStringTests : IDisposable
     [Fact]
     public void DefaultMandantGivesSqlLoginFromPipeFields()
     {
-        Assert.Equal("Server=SRV1;Database=TERMINE;User Id=sa;Password=geheim;Language=German;TrustServerCertificate=True;Encrypt=true;",
+        Assert.Equal("Server=SRV1;Database=TERMINE;User Id=sa;Password=geheim;Language=German;TrustServerCertificate=False;Encrypt=true;",
             Service().GetConnnectionstring<TerminContext>(null!));
     }
 
     [Fact]
     public void MandantMatchesIgnoringCaseAndSkipsEmptySections()
     {
-        Assert.Equal("Server=SRV2;Database=TERMINE2;Trusted_Connection=yes;Language=German;TrustServerCertificate=True;Encrypt=true;",
+        Assert.Equal("Server=SRV2;Database=TERMINE2;Trusted_Connection=yes;Language=German;TrustServerCertificate=False;Encrypt=true;",
             Service().GetConnnectionstring<TerminContext>("m2"));
     }
 

@@ -26,9 +26,9 @@ public class DatabaseJobTests
         using var scope = db.Services.CreateScope();
         var service = scope.ServiceProvider.GetRequiredService<ISqlConnectionStringService>();
 
-        Assert.Equal("Server=INIHOST;Database=ixvilin;User Id=ini;Password=geheim;Language=German;TrustServerCertificate=True;Encrypt=true;",
+        Assert.Equal("Server=INIHOST;Database=ixvilin;User Id=ini;Password=geheim;Language=German;TrustServerCertificate=False;Encrypt=true;",
             service.GetConnnectionstring<UserContext>(""));
-        Assert.Equal("Server=localhost;Database=ixvilin;User Id=user;Password=pw;Language=German;TrustServerCertificate=True;Encrypt=true;",
+        Assert.Equal("Server=localhost;Database=ixvilin;User Id=user;Password=pw;Language=German;TrustServerCertificate=False;Encrypt=true;",
             service.GetConnnectionstring<TerminContext>(""));
         Assert.Equal(2, await scope.ServiceProvider.GetRequiredService<IUserContext>().LogBenutzers.CountAsync());
     }

@@ -47,7 +47,7 @@ public class LocalAppointmentServiceTests : IDisposable
         _db.Execute("""
             INSERT INTO office365SyncTermine (AlvedorTerminId, Benutzer, RemoteEventId, ICalUId, SyncDate, Deleted) VALUES
                 (4, '1', 'R4', 'I4', datetime('now', 'localtime', '-1 day'), 0), (5, '1', 'R5', 'I5', datetime('now', 'localtime', '-1 day'), 0);
-            UPDATE MontStrgTermine SET Editdate = datetime('now', 'localtime') WHERE TerminID = 4;
+            UPDATE MontStrgTermine SET Editdate = datetime('now', 'localtime'), Edituser = 'BK' WHERE TerminID = 4;
             DELETE FROM MontStrgPers WHERE fkTerminID = 5;
             """);
 
@@ -58,6 +58,7 @@ public class LocalAppointmentServiceTests : IDisposable
             changes.Select(c => (c.TerminId, c.ChangeType)));
         Assert.All(changes, c => Assert.Equal("AB", c.User.BenutzerKuerzel));
         Assert.Equal(new[] { "R4", "R5" }, changes.OfType<DtoLocalSyncedAppointment>().Select(c => c.RemoteId));
+        Assert.Equal("BK", changes[2].EditUser);
 
         var shared = changes[0];
         Assert.Equal(("Heizung Inbetriebnahme", 15), (shared.Betreff, shared.ReminderMinutesBeforeStart));

@@ -214,6 +214,19 @@ public class Office365SyncTests : IDisposable
     }
 
     [Fact]
+    public async Task DeltaLinkRefusedByGraphIsDroppedSoTheNextRunStartsAfresh()
+    {
+        // A link under the stand-in's address that names no window: Graph answers 400.
+        _db.Execute("UPDATE logBenutzer SET ExchangeSyncState = @p0 WHERE Anmeldekuerzel = 'AB'", $"{_graph.Url}v1.0/users/{Anna}/calendarView/delta()?$deltatoken=1");
+        var created = await _graph.CreateAsync(Anna, "Kundentermin", Tomorrow.AddHours(15), Tomorrow.AddHours(16));
+
+        await SyncAsync();
+        await SyncAsync();
+
+        Assert.Equal("6", AlvedorTerminId(await _graph.EventAsync(Anna, (string)created["id"]!)));
+    }
+
+    [Fact]
     public async Task DeletedSeriesAppointmentIsRestoredInOffice365()
     {
         _db.Execute("UPDATE MontStrgTermine SET IDSerie = 7, ausSerieEntfernt = 0 WHERE TerminID = 2");

@@ -150,4 +150,23 @@ public class Office365ToolTests : IDisposable
         // Taken over, the old service's appointment no longer asks for a migration (the tool's test run).
         Assert.Equal(0, await Get<ILocalDeprecatedAppointmentService>().CountAppointmentsAsync(ab));
     }
+
+    [Fact]
+    public async Task MigrationLinksAnOldServiceEventByItsRepeatedSyncRows()
+    {
+        var ab = await _db.SyncUserAsync("AB");
+        // The old service's event without the property, and its sync row twice, as the old service's history keeps it.
+        var old = await _graph.CreateAsync(Anna, "Rückruf Angebot", Tomorrow.AddHours(13), Tomorrow.AddHours(13.5));
+        _db.Execute("""
+            UPDATE syncTermine SET SyncItemId = @p0, SyncTerminId = @p1 WHERE Id = 1;
+            INSERT INTO syncTermine (AlvedorTerminId, Benutzer, SyncTerminId, SyncItemId, SyncDate, Role, Deleted)
+                SELECT AlvedorTerminId, Benutzer, SyncTerminId, SyncItemId, SyncDate, Role, Deleted FROM syncTermine WHERE Id = 1;
+            """, (string)old["id"]!, (string)old["iCalUId"]!);
+
+        await Get<IOffice365MigrationHelper>().MigrateAppointmentsAsync(DateTime.Today.AddMonths(-1), ab);
+
+        // Taken over, not deleted in Office 365 as an event of no appointment.
+        Assert.Equal($"4:{old["id"]}", _db.Scalar<string>("SELECT group_concat(AlvedorTerminId || ':' || RemoteEventId, ' ') FROM office365SyncTermine"));
+        Assert.NotNull(await _graph.EventAsync(Anna, (string)old["id"]!));
+    }
 }

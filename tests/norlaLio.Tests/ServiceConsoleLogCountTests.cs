@@ -48,5 +48,7 @@ public class ServiceConsoleLogCountTests : IDisposable
     public async Task NoLogFilesGiveMinusOne()
     {
         Assert.Equal((-1, -1, -1, -1), await Analyzer(null).CountOccurencesAsync());
+        // Without a Serilog section there is no log file to count either.
+        Assert.Equal((-1, -1, -1, -1), await new SerilogAnalyzer(new SerilogConfigurationParser(), new ConfigurationBuilder().Build()).CountOccurencesAsync());
     }
 }

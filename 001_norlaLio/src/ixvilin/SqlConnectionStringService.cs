@@ -11,7 +11,7 @@ namespace norlaLio.ixvilin;
 /// Turns pipe-separated connection strings from the business software into SQL Server strings.
 /// Field 1 is the server, field 2 the database, field 4 the user and field 5 the password. For
 /// example, "x|SRV|DB|y|sa|pw" becomes Server=SRV;Database=DB;User
-/// Id=sa;Password=pw;Language=German;TrustServerCertificate=True;Encrypt=true;
+/// Id=sa;Password=pw;Language=German;TrustServerCertificate=False;Encrypt=true;
 /// </summary>
 public class SqlConnectionStringService : ISqlConnectionStringService
 {
@@ -52,8 +52,8 @@ public class SqlConnectionStringService : ISqlConnectionStringService
             ? $"Server={databaseServer};Database={database};Trusted_Connection=yes;"
             : $"Server={databaseServer};Database={database};User Id={username};Password={password};";
         // The German language setting and the encryption options are appended to every connection
-        // string, whichever authentication is used.
-        connectionstring = $"{connectionstring}Language=German;TrustServerCertificate=True;Encrypt=true;";
+        // string, whichever authentication is used; the server's certificate must be trusted.
+        connectionstring = $"{connectionstring}Language=German;TrustServerCertificate=False;Encrypt=true;";
         return connectionstring;
     }
 

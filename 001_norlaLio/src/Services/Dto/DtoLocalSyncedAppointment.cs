@@ -33,6 +33,6 @@ public class DtoLocalSyncedAppointment : DtoLocalAppointment
 
     public override int GetHashCode()
     {
-        return HashCode.Combine(base.GetHashCode(), RemoteIcalUid, RemoteId);
+        return HashCode.Combine(base.GetHashCode(), RemoteIcalUid, EventIdConverter.GetEscapedEventId(RemoteId));
     }
 }

@@ -337,9 +337,9 @@ namespace norlaLio.Services.Helper
 
             StringBuilder textBuilder = new StringBuilder();
 
-            // SelectNodes returns null when nothing matches, so the Where call relies on the
-            // document containing at least one text node or link.
-            var linkAndTextNodes = doc.DocumentNode.SelectNodes("//text() | //a");
+            // SelectNodes returns null when nothing matches, e.g. for empty markup; that counts as
+            // no text nodes and no links.
+            var linkAndTextNodes = doc.DocumentNode.SelectNodes("//text() | //a") ?? Enumerable.Empty<HtmlAgilityPack.HtmlNode>();
             var linkNodes = linkAndTextNodes.Where(n => n.NodeType == HtmlAgilityPack.HtmlNodeType.Element && n.Name == "a").ToList();
             foreach (var node in linkAndTextNodes)//when text already in link don't add it
             {

@@ -55,7 +55,7 @@ namespace norlaLio.Services.Helper
                 Street = alvedorTermin.Adresse.Strasse,
                 PostalCode = alvedorTermin.Adresse.Postleitzahl,
                 City = alvedorTermin.Adresse.Ort,
-                State = alvedorTermin.Adresse.Land
+                CountryOrRegion = alvedorTermin.Adresse.Land
             };
             return location;
         }

@@ -81,12 +81,14 @@ namespace norlaLio.Services.LocalDbServices
             _logger.LogTrace("{Method}({Mandant}, {Grdnr})", nameof(LoadGrunddatenAsync), mandant, grdnr);
 
             // Rows with no tenant (null or empty) match any tenant. An empty tenant argument
-            // matches every tenant row. Either way, the first hit may belong to the shared or
-            // another tenant's row, and that row then gets overwritten.
+            // matches every tenant row. The tenant's own row comes first; without one, the first
+            // hit may belong to the shared or another tenant's row, and that row then gets
+            // overwritten.
             return await _ctx.GrdFelde
                 .Where(x => x.GrdNummer == grdnr && x.Typ == GrunddatenTyp.MandantBezogen &&
                             (string.IsNullOrEmpty(mandant) || x.Mandant == mandant || x.Mandant == null ||
                              x.Mandant == string.Empty))
+                .OrderByDescending(x => x.Mandant == mandant)
                 .AsNoTracking()
                 .TagWith($"{nameof(LoadGrunddatenAsync)}")
                 .FirstOrDefaultAsync();

@@ -249,7 +249,7 @@ public class Office365SyncDownAdapter : Office365SyncBaseAdapter, IOffice365Sync
 
     /// <summary>
     /// Stores the next link or final delta link on the user after each page, so the next run
-    /// resumes from there; the caller must persist the user.
+    /// resumes from there; a link that Graph refuses is dropped. The caller must persist the user.
     /// </summary>
     private async Task<List<Event>> GetChangedEventsAsync(DtoTerminSyncUser user, GraphServiceClient graphClient)
     {
@@ -314,6 +314,13 @@ public class Office365SyncDownAdapter : Office365SyncBaseAdapter, IOffice365Sync
             if (exception.InnerException != null)
             {
                 Logger.LogInformation(exception.InnerException.Message);
+            }
+
+            // A link Graph rejects (400) or that has expired (410 Gone) would fail every run, so it
+            // is dropped and the next run starts a fresh delta window.
+            if (exception is ApiException { ResponseStatusCode: 400 or 410 })
+            {
+                user.Office365DeltaLink = null;
             }
         }
 

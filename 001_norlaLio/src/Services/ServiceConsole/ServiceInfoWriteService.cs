@@ -137,7 +137,7 @@ internal class ServiceInfoWriteService(
             Machine = machine,
             MachineIpAdresses = machineIpAdresses,
             AssemblyName = entryAssembly.GetName().Name,
-            Directory = Environment.CurrentDirectory,
+            Directory = GetAssemblyDirectory(),
             Timestamp = DateTime.Now,
             ProcessId = Environment.ProcessId,
             OS = Environment.OSVersion.ToString(),
@@ -180,7 +180,7 @@ internal class ServiceInfoWriteService(
             Machine = machine,
             MachineIpAdresses = machineIpAdresses,
             AssemblyName = entryAssembly.GetName().Name,
-            Directory = AppDomain.CurrentDomain.BaseDirectory,
+            Directory = GetAssemblyDirectory(),
             Timestamp = DateTime.Now,
             ProcessId = Environment.ProcessId,
             OS = Environment.OSVersion.ToString(),
@@ -286,7 +286,8 @@ internal class ServiceInfoWriteService(
     {
         // Both sides are converted to UTC so daylight saving changes do not skew the result; the
         // cast to int truncates fractions of a second.
-        return (int)(DateTime.UtcNow - Process.GetCurrentProcess().StartTime.ToUniversalTime()).TotalSeconds;
+        using var process = Process.GetCurrentProcess();
+        return (int)(DateTime.UtcNow - process.StartTime.ToUniversalTime()).TotalSeconds;
     }
 
     /// <summary>
@@ -307,7 +308,8 @@ internal class ServiceInfoWriteService(
         try
         {
             // Private bytes in whole megabytes; any failure reading the process is reported as 0.
-            return (int)(Process.GetCurrentProcess().PrivateMemorySize64 / 1024 / 1024);
+            using var process = Process.GetCurrentProcess();
+            return (int)(process.PrivateMemorySize64 / 1024 / 1024);
         }
         catch
         {

@@ -40,7 +40,7 @@ namespace norlaLio.Services.ServiceUpdater
             _httpClient.Timeout = TimeSpan.FromMinutes(3);
 
             using var request = new HttpRequestMessage(HttpMethod.Get, sourceFile);
-            var response = await _httpClient.SendAsync(request).ConfigureAwait(false);
+            using var response = await _httpClient.SendAsync(request).ConfigureAwait(false);
 
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {

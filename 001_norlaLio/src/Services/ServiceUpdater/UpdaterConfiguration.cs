@@ -69,7 +69,7 @@ namespace norlaLio.Services.ServiceUpdater
             {
                 if (string.IsNullOrEmpty(ServiceUpdateSourceDirectory))
                 {
-                    ServiceUpdateSourceDirectory = "_" + Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name);
+                    ServiceUpdateSourceDirectory = "_" + System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name;
                 }
                 else
                 {

@@ -174,7 +174,7 @@ public class LocalAppointmentBaseService
           .ForMember(a => a.Zusatzinfo, opt => opt.MapFrom(t => t.Beschreibung))
           .ForMember(a => a.EditDate, opt => opt.MapFrom(t => t.Editdate))
           .ForMember(a => a.CreateDate, opt => opt.MapFrom(t => t.Createdate))
-          .ForMember(a => a.EditUser, opt => opt.MapFrom(t => t.Editdate))
+          .ForMember(a => a.EditUser, opt => opt.MapFrom(t => t.Edituser))
           .ForMember(a => a.CreateUser, opt => opt.MapFrom(t => t.Createuser))
           .ForMember(a => a.Adresskuerzel, opt => opt.MapFrom(t => t.Adresse))
           .ForMember(a => a.Adresse, opt => opt.Ignore())
@@ -193,7 +193,7 @@ public class LocalAppointmentBaseService
     /// <summary>
     /// IncludeMembers takes the appointment fields from Termin through the MontStrgTermine map, so
     /// that map must be registered too. First() requires at least one sync entry per person. The
-    /// entry with the newest SyncDate supplies the remote id, the ICalUId and the hash.
+    /// entry with the newest SyncDate supplies the remote id, the ICalUId, the hash and the online flag.
     /// </summary>
     protected IMappingExpression<MontStrgPer, T> MapMontSrgPers<T>(IMapperConfigurationExpression cfg) where T: DtoLocalSyncedAppointment
     {
@@ -202,7 +202,7 @@ public class LocalAppointmentBaseService
                 .ForMember(a => a.RemoteIcalUid, opt => opt.MapFrom(t => t.Office365SyncTermine.OrderByDescending(s => s.SyncDate).First().ICalUId))
                 .ForMember(a => a.RemoteId, opt => opt.MapFrom(t => t.Office365SyncTermine.OrderByDescending(s => s.SyncDate).First().RemoteEventId))
                 .ForMember(a => a.PayloadHashCode, opt => opt.MapFrom(t => t.Office365SyncTermine.OrderByDescending(s => s.SyncDate).First().EventHash))
-                .ForMember(a => a.IsOnlineMeeting, opt => opt.MapFrom(t => t.Office365SyncTermine.OrderByDescending(s => s.EventHash).First().IsOnlineMeeting));
+                .ForMember(a => a.IsOnlineMeeting, opt => opt.MapFrom(t => t.Office365SyncTermine.OrderByDescending(s => s.SyncDate).First().IsOnlineMeeting));
     }
 
     /// <summary>

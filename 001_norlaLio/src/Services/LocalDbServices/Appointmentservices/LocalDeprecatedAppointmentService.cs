@@ -256,12 +256,13 @@ namespace norlaLio.Services.LocalDbServices.Appointmentservices
             _logger.LogInformation("{count} existing appointments found", synctermine.Count);
 
             // Several live records pointing at the same AlvedorTerminId are duplicates: the first
-            // per group is kept, every further one is reported. Example: three records for
-            // AlvedorTerminId 42 give two invalid entries.
+            // per group is kept, every further one with another remote id is reported. Example:
+            // three records for AlvedorTerminId 42 with three remote ids give two invalid entries;
+            // repeated records of the kept remote id are none.
             var invalidItems = synctermine
                 .GroupBy(x => x.AlvedorTerminId)
                 .Where(x => x.Count() > 1)
-                .SelectMany(x => x.Skip(1))
+                .SelectMany(x => x.Skip(1).Where(d => d.RemoteEventId != x.First().RemoteEventId))
                 .Select(x => new { x.AlvedorTerminId, x.RemoteEventId })
                 .OrderByDescending(x => x.AlvedorTerminId)
                 .ToList();

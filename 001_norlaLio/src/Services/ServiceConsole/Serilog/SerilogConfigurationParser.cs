@@ -11,8 +11,7 @@ internal class SerilogConfigurationParser : ISerilogConfigurationParser
     /// <inheritdoc />
     public SerilogConfiguration ParseConfig(IConfiguration configuration)
     {
-        // Returns null when there is no "Serilog" section, and the reader constructor then fails
-        // on LogConf.
-        return configuration.GetSection("Serilog").Get<SerilogConfiguration>();
+        // Without a "Serilog" section the configuration is empty: no file sink, no level.
+        return configuration.GetSection("Serilog").Get<SerilogConfiguration>() ?? new SerilogConfiguration();
     }
 }
